@@ -1,0 +1,124 @@
+using System.IO;
+using System.Linq;
+using Microsoft.Win32;
+using Xunit;
+
+namespace UsbCleanDll.Tests
+{
+	/// <summary>
+	/// Each of Sweeper's steps called alone on the stand-in machine
+	/// </summary>
+	public class SweeperTests
+	{
+		const string Set = @"System\ControlSet001\";
+		const string Class = Set + @"Control\Class\{4D36E979-E325-11CE-BFC1-08002BE10318}\";
+
+		/// <summary>
+		/// The seven flags that IgnorePrinterSerialNumber writes
+		/// </summary>
+		public static readonly string[] Flags = { "IgnoreHWSerNum18400100", "IgnoreHWSerNum0c227001",
+			"IgnoreHWSerNum0c227002", "IgnoreHWSerNum0c227003", "IgnoreHWSerNum20d17001",
+			"IgnoreHWSerNum20d17002", "IgnoreHWSerNum20d17003" };
+
+		/// <summary>
+		/// Our keys go from every place the step looks, the others stay, and cleanReg runs on each
+		/// of the six keys of the control set
+		/// </summary>
+		[Fact]
+		public void DeleteRegistryItemsDeletesOursAndKeepsTheRest()
+		{
+			string printers = @"Software\Microsoft\Windows NT\CurrentVersion\Print\Printers\";
+			string profile = Set + @"Hardware Profiles\0001\System\CurrentControlSet\Control\Print\Printers\";
+			string[] ours = { Set + @"Enum\USB\Vid_1840&Pid_0100", Set + @"Enum\USBPRINT\CognitiveCSeriesU",
+				Set + @"Control\Print\Environments\Windows NT x86\Drivers\Version-3\Cognitive CSeriesU",
+				Set + @"Control\Print\Monitors\Cognitive Language Monitor", Class + "0000",
+				profile + "Cognitive CSeriesU", printers + "Cognitive CSeriesU" };
+			string[] others = { Set + @"Enum\USB\Vid_04b8&Pid_0202", Set + @"Enum\USBPRINT\Generic_Text_Only",
+				Set + @"Control\Print\Environments\Windows NT x86\Drivers\Version-3\Generic Text Only",
+				Set + @"Control\Print\Monitors\Local Port", Class + "0001",
+				profile + "Generic Text Only", printers + "Generic Text Only" };
+			foreach (string key in ours.Concat(others))
+			{
+				Machine.Key(key).Close();
+			}
+			Registry.LocalMachine.OpenSubKey(Class + "0000", true).SetValue("DriverDesc", "CSeriesU 1");
+			Registry.LocalMachine.OpenSubKey(Class + "0001", true).SetValue("DriverDesc", "Generic Text Only");
+			string portsPath = @".DEFAULT\Software\Microsoft\Windows NT\CurrentVersion\PrinterPorts";
+			RegistryKey ports = Registry.Users.CreateSubKey(portsPath);
+			ports.SetValue("Cognitive CSeriesU", "winspool,USB001,15,45");
+			ports.SetValue("Generic Text Only", "winspool,LPT1:,15,45");
+			int before = Machine.Commands().Length;
+
+			Assert.True(Sweeper.DeleteRegistryItems());
+
+			Assert.All(ours, key => Assert.Null(Registry.LocalMachine.OpenSubKey(key)));
+			Assert.All(others, key => Assert.NotNull(Registry.LocalMachine.OpenSubKey(key)));
+			Assert.Equal(new[] { "Generic Text Only" }, Registry.Users.OpenSubKey(portsPath).GetValueNames());
+			Assert.Equal(new[] {
+				"cleanReg HKLMSystemControlSet001EnumUSB /GGE:F",
+				"cleanReg HKLMSystemControlSet001EnumUSBPRINT /GGE:F",
+				"cleanReg HKLMSystemControlSet001ControlPrintEnvironmentsWindows NT x86Drivers /GGE:F",
+				"cleanReg HKLMSystemControlSet001ControlPrintMonitors /GGE:F",
+				"cleanReg HKLMSystemControlSet001ControlClass{4D36E979-E325-11CE-BFC1-08002BE10318} /GGE:F",
+				"cleanReg HKLMSystemControlSet001Hardware Profiles /GGE:F" },
+				Machine.Commands().Skip(before).Where(line => line.Contains("ControlSet001")));
+		}
+
+		/// <summary>
+		/// The listed DLLs go and the other stays, between one stop and one start of the spooler
+		/// </summary>
+		[Fact]
+		public void DeleteLanguageMonitorsDeletesTheListedDlls()
+		{
+			string windows = Machine.Windows("monitors", @"System32/cogmon.dll", @"System32/talNLM64.dll", @"System32/localspl.dll");
+			int before = Machine.Commands().Length;
+
+			Assert.True(Sweeper.DeleteLanguageMonitors());
+
+			Assert.Equal(new[] { "localspl.dll" }, Directory.GetFiles(Path.Combine(windows, "System32")).Select(Path.GetFileName));
+			Assert.Equal(new[] { "sc stop spooler", "sc start spooler" }, Machine.Commands().Skip(before));
+		}
+
+		/// <summary>
+		/// With no listed DLL the spooler is not touched
+		/// </summary>
+		[Fact]
+		public void DeleteLanguageMonitorsLeavesTheSpoolerWithoutListedDlls()
+		{
+			Machine.Windows("nomonitors", @"System32/localspl.dll");
+			int before = Machine.Commands().Length;
+
+			Assert.True(Sweeper.DeleteLanguageMonitors());
+
+			Assert.Empty(Machine.Commands().Skip(before));
+		}
+
+		/// <summary>
+		/// True writes 1 and false writes 0 to each of the seven flags
+		/// </summary>
+		[Fact]
+		public void IgnorePrinterSerialNumberWritesTheSevenFlags()
+		{
+			RegistryKey usbFlags = Machine.Key(Set + @"Control\UsbFlags");
+
+			Assert.True(Sweeper.IgnorePrinterSerialNumber(true));
+			Assert.All(Flags, flag => Assert.Equal(new byte[] { 1 }, usbFlags.GetValue(flag)));
+
+			Assert.True(Sweeper.IgnorePrinterSerialNumber(false));
+			Assert.All(Flags, flag => Assert.Equal(new byte[] { 0 }, usbFlags.GetValue(flag)));
+		}
+
+		/// <summary>
+		/// A control set without UsbFlags gets none
+		/// </summary>
+		[Fact]
+		public void IgnorePrinterSerialNumberSkipsAControlSetWithoutUsbFlags()
+		{
+			Machine.Key(@"System\ControlSet002\Control").Close();
+
+			Sweeper.IgnorePrinterSerialNumber(true);
+
+			Assert.Null(Registry.LocalMachine.OpenSubKey(@"System\ControlSet002\Control\UsbFlags"));
+		}
+	}
+}
