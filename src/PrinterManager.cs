@@ -156,16 +156,16 @@ namespace UsbCleanDll
 			{
 				for(int i=0; i<returned; i++)
 				{
-					// The stride of 84 and the offsets 4, 12 and 16 assume 32-bit pointers: 21
-					// four-byte fields per record, with name, port and driver as the 2nd, 4th and
-					// 5th fields. For record 2, the port pointer is read at 2*84+12 = 180.
-					IntPtr tempPointer = Marshal.ReadIntPtr(pAddr, i*84+12);
+					// A record is 13 pointers then 8 four-byte fields, with name, port and driver as
+					// the 2nd, 4th and 5th pointers: 84 bytes with 32-bit pointers, 136 with 64-bit.
+					int size = 13*IntPtr.Size + 8*4;
+					IntPtr tempPointer = Marshal.ReadIntPtr(pAddr, i*size+3*IntPtr.Size);
 					// EnumPrinters is bound with CharSet.Ansi, so the strings are read back as
 					// ANSI.
 					String port = Marshal.PtrToStringAnsi(tempPointer);
-					tempPointer = Marshal.ReadIntPtr(pAddr, i*84+16);
+					tempPointer = Marshal.ReadIntPtr(pAddr, i*size+4*IntPtr.Size);
 					String driver = Marshal.PtrToStringAnsi(tempPointer);
-					tempPointer = Marshal.ReadIntPtr(pAddr, i*84+4);
+					tempPointer = Marshal.ReadIntPtr(pAddr, i*size+IntPtr.Size);
 					String name = Marshal.PtrToStringAnsi(tempPointer);
 
 					// Deletion is done by an external process per match, so the buffer stays valid

@@ -18,9 +18,11 @@ namespace UsbCleanDll.Tests
 			Machine.Key(@"System\ControlSet001\Enum\USB\Vid_0c22&Pid_7001").Close();
 			RegistryKey usbFlags = Machine.Key(@"System\ControlSet001\Control\UsbFlags");
 			string windows = Machine.Windows("go", @"System32/cgoNLMNT.dll");
+			Machine.Printers("Cognitive CSeriesU\tUSB001\tCognitive CSeriesU");
 
 			Cleaner.Go(true);
 
+			Assert.Empty(Machine.WaitForPrinters(0));
 			Assert.Null(Registry.LocalMachine.OpenSubKey(@"System\ControlSet001\Enum\USB\Vid_0c22&Pid_7001"));
 			Assert.False(File.Exists(Path.Combine(windows, @"System32/cgoNLMNT.dll")));
 			Assert.All(SweeperTests.Flags, flag => Assert.Equal(new byte[] { 1 }, usbFlags.GetValue(flag)));

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Threading;
 using Microsoft.Win32;
 using Xunit;
 
@@ -65,6 +66,29 @@ namespace UsbCleanDll.Tests
 				File.Create(Path.Combine(windows, file)).Close();
 			}
 			return windows;
+		}
+
+		/// <summary>
+		/// Writes the spooler's queues, each given as name, port and driver separated by tabs
+		/// </summary>
+		public static void Printers(params string[] queues)
+		{
+			File.WriteAllLines(Path.Combine(Folder, "printers"), queues);
+		}
+
+		/// <summary>
+		/// Waits, ten seconds at most, for the spooler to hold count queues, which rundll32.exe
+		/// deletes after the library has gone on, and returns them
+		/// </summary>
+		public static string[] WaitForPrinters(int count)
+		{
+			string[] queues = File.ReadAllLines(Path.Combine(Folder, "printers"));
+			for (int i = 0; i < 100 && queues.Length != count; i++)
+			{
+				Thread.Sleep(100);
+				queues = File.ReadAllLines(Path.Combine(Folder, "printers"));
+			}
+			return queues;
 		}
 
 		/// <summary>
