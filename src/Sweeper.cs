@@ -484,7 +484,7 @@ namespace UsbCleanDll
 			for(int i=0;i<infFiles.Length;i++)
 			{
 				string infFileName;
-				infFileName = windowsPath + @"\inf\" + infFiles[i];
+				infFileName = windowsPath + @"\inf\" + infFiles[i].Name;
 				// delete our inf files together with their precompiled pnf files
 				if(IsOurInf(infFileName))
 				{

@@ -17,7 +17,8 @@ namespace UsbCleanDll.Tests
 		{
 			Machine.Key(@"System\ControlSet001\Enum\USB\Vid_0c22&Pid_7001").Close();
 			RegistryKey usbFlags = Machine.Key(@"System\ControlSet001\Control\UsbFlags");
-			string windows = Machine.Windows("go", @"System32/cgoNLMNT.dll");
+			string windows = Machine.Windows("go", @"System32/cgoNLMNT.dll", @"inf/oem7.inf");
+			File.WriteAllText(Path.Combine(windows, @"inf/oem7.inf"), "\"BraviVel 7005 Receipt\"\n");
 			Machine.Printers("Cognitive CSeriesU\tUSB001\tCognitive CSeriesU");
 
 			Cleaner.Go(true);
@@ -25,6 +26,7 @@ namespace UsbCleanDll.Tests
 			Assert.Empty(Machine.WaitForPrinters(0));
 			Assert.Null(Registry.LocalMachine.OpenSubKey(@"System\ControlSet001\Enum\USB\Vid_0c22&Pid_7001"));
 			Assert.False(File.Exists(Path.Combine(windows, @"System32/cgoNLMNT.dll")));
+			Assert.False(File.Exists(Path.Combine(windows, @"inf/oem7.inf")));
 			Assert.All(SweeperTests.Flags, flag => Assert.Equal(new byte[] { 1 }, usbFlags.GetValue(flag)));
 		}
 

@@ -65,6 +65,31 @@ namespace UsbCleanDll.Tests
 		}
 
 		/// <summary>
+		/// Our INF file goes with its .pnf, and the other stays
+		/// </summary>
+		[Fact]
+		public void DeleteInfFilesDeletesOursWithItsPnf()
+		{
+			string windows = Machine.Windows("infs", @"inf/oem1.inf", @"inf/oem1.pnf", @"inf/oem2.inf");
+			File.WriteAllText(Path.Combine(windows, @"inf/oem1.inf"), "[Manufacturer]\n\"Cognitive\"=Cognitive,NTx86\n");
+
+			Assert.True(Sweeper.DeleteInfFiles());
+
+			Assert.Equal(new[] { "oem2.inf" }, Directory.GetFiles(Path.Combine(windows, "inf")).Select(Path.GetFileName));
+		}
+
+		/// <summary>
+		/// With no inf folder false is returned
+		/// </summary>
+		[Fact]
+		public void DeleteInfFilesReturnsFalseWithoutInfFolder()
+		{
+			Machine.Windows("noinf");
+
+			Assert.False(Sweeper.DeleteInfFiles());
+		}
+
+		/// <summary>
 		/// The listed DLLs go and the other stays, between one stop and one start of the spooler
 		/// </summary>
 		[Fact]
