@@ -82,11 +82,12 @@ namespace UsbCleanDll.Tests
 		/// </summary>
 		public static string[] WaitForPrinters(int count)
 		{
-			string[] queues = File.ReadAllLines(Path.Combine(Folder, "printers"));
+			string printers = Path.Combine(Folder, "printers");
+			string[] queues = File.ReadAllLines(printers);
 			for (int i = 0; i < 100 && queues.Length != count; i++)
 			{
 				Thread.Sleep(100);
-				queues = File.ReadAllLines(Path.Combine(Folder, "printers"));
+				queues = File.ReadAllLines(printers);
 			}
 			return queues;
 		}
