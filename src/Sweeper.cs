@@ -307,11 +307,21 @@ namespace UsbCleanDll
 						foreach(string valueName in valueNames)
 						{
 							//read the print name
-							key = sk.OpenSubKey(valueName, false);
-							string pn;
-							pn = (string)key.GetValue("DriverDesc");
-							key.Close();
-							// Class entries with no DriverDesc are left alone.
+							try
+							{
+								key = sk.OpenSubKey(valueName, false);
+							}
+							catch(Exception)
+							{
+								key = null;
+							}
+							string pn = null;
+							if(key != null)
+							{
+								pn = (string)key.GetValue("DriverDesc");
+								key.Close();
+							}
+							// Class entries that cannot be opened or have no DriverDesc are left alone.
 							if(pn != null)
 							{
 								if(pn.StartsWith("Cognitive") || 

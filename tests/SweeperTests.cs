@@ -22,7 +22,7 @@ namespace UsbCleanDll.Tests
 
 		/// <summary>
 		/// Our keys go from every place the step looks, the others stay, and cleanReg runs on each
-		/// of the six keys of the control set
+		/// of the six keys of the control set; a class entry that cannot be opened is passed over
 		/// </summary>
 		[Fact]
 		public void DeleteRegistryItemsDeletesOursAndKeepsTheRest()
@@ -43,6 +43,9 @@ namespace UsbCleanDll.Tests
 			}
 			Registry.LocalMachine.OpenSubKey(Class + "0000", true).SetValue("DriverDesc", "CSeriesU 1");
 			Registry.LocalMachine.OpenSubKey(Class + "0001", true).SetValue("DriverDesc", "Generic Text Only");
+			// Mono opens a subkey by its name in lowercase, so this folder is listed but not opened
+			string restricted = Path.Combine(Machine.Folder, "registry", "LocalMachine", Class.ToLowerInvariant().Replace('\\', '/'), "Properties");
+			Directory.CreateDirectory(restricted);
 			string portsPath = @".DEFAULT\Software\Microsoft\Windows NT\CurrentVersion\PrinterPorts";
 			RegistryKey ports = Registry.Users.CreateSubKey(portsPath);
 			ports.SetValue("Cognitive CSeriesU", "winspool,USB001,15,45");
@@ -62,6 +65,7 @@ namespace UsbCleanDll.Tests
 				"cleanReg HKLMSystemControlSet001ControlClass{4D36E979-E325-11CE-BFC1-08002BE10318} /GGE:F",
 				"cleanReg HKLMSystemControlSet001Hardware Profiles /GGE:F" },
 				Machine.Commands().Skip(before).Where(line => line.Contains("ControlSet001")));
+			Directory.Delete(restricted);
 		}
 
 		/// <summary>
