@@ -539,35 +539,39 @@ namespace UsbCleanDll
 			string systemDir = GetSystemRoot();
 
 
-			for(int i=0; i<dllNames.Length; i++)
+			try
 			{
-				string dllName = systemDir + "\\System32\\" + dllNames[i];
-				fileInfo = new FileInfo(dllName);		
-				if(fileInfo.Exists)
+				for(int i=0; i<dllNames.Length; i++)
 				{
-					// The spooler is stopped at most once, and only if at least one listed DLL
-					// exists, so with no DLLs the spooler is never touched.
-					if(!stoppedSpool)
+					string dllName = systemDir + "\\System32\\" + dllNames[i];
+					fileInfo = new FileInfo(dllName);		
+					if(fileInfo.Exists)
 					{
-						//1st time, stop the spool so the dll has no open file handle
-						ExecuteCommand("sc stop spooler");
-						stoppedSpool = true;
-						// The wait gives the spooler time to stop and unload the monitor DLLs
-						// before the files are deleted.
-						Thread.Sleep(4000);
-					}
+						// The spooler is stopped at most once, and only if at least one listed DLL
+						// exists, so with no DLLs the spooler is never touched.
+						if(!stoppedSpool)
+						{
+							//1st time, stop the spool so the dll has no open file handle
+							ExecuteCommand("sc stop spooler");
+							stoppedSpool = true;
+							// The wait gives the spooler time to stop and unload the monitor DLLs
+							// before the files are deleted.
+							Thread.Sleep(4000);
+						}
 
-					System.IO.File.SetAttributes(dllName, fileInfo.Attributes & ~FileAttributes.ReadOnly);
-					// An exception thrown here leaves the loop before the restart below, so the
-					// spooler stays stopped.
-					fileInfo.Delete();
+						System.IO.File.SetAttributes(dllName, fileInfo.Attributes & ~FileAttributes.ReadOnly);
+						// An exception thrown here still restarts the spooler, in the finally below.
+						fileInfo.Delete();
+					}
 				}
 			}
-
-			if(stoppedSpool)
+			finally
 			{
-				// The spooler is restarted only when this method stopped it.
-				ExecuteCommand("sc start spooler");
+				if(stoppedSpool)
+				{
+					// The spooler is restarted only when this method stopped it.
+					ExecuteCommand("sc start spooler");
+				}
 			}
 
 			return true;

@@ -1,3 +1,5 @@
+using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Microsoft.Win32;
@@ -105,6 +107,23 @@ namespace UsbCleanDll.Tests
 			Assert.True(Sweeper.DeleteLanguageMonitors());
 
 			Assert.Equal(new[] { "localspl.dll" }, Directory.GetFiles(Path.Combine(windows, "System32")).Select(Path.GetFileName));
+			Assert.Equal(new[] { "sc stop spooler", "sc start spooler" }, Machine.Commands().Skip(before));
+		}
+
+		/// <summary>
+		/// A DLL that cannot be deleted leaves the spooler started again
+		/// </summary>
+		[Fact]
+		public void DeleteLanguageMonitorsStartsTheSpoolerWhenADeleteFails()
+		{
+			string dll = Path.Combine(Machine.Windows("deniedmonitor", @"System32/cogmon.dll"), @"System32/cogmon.dll");
+			// Not even root may delete an immutable file
+			Process.Start("chattr", "+i \"" + dll + "\"").WaitForExit();
+			int before = Machine.Commands().Length;
+
+			Assert.Throws<UnauthorizedAccessException>(() => Sweeper.DeleteLanguageMonitors());
+			Process.Start("chattr", "-i \"" + dll + "\"").WaitForExit();
+
 			Assert.Equal(new[] { "sc stop spooler", "sc start spooler" }, Machine.Commands().Skip(before));
 		}
 
