@@ -127,9 +127,8 @@ namespace UsbCleanDll
 					keyPath = controlSet + @"\Enum\USB";
 					try
 					{			
-						// cleanReg is run on the key before it is opened for writing;
-						// ExecuteCommand waits one second but does not wait for cleanReg to
-						// finish.
+						// cleanReg is run on the key, and has finished, before it is opened for
+						// writing.
 						cmdLine = prefix + "HKLM\\System\\" + keyPath + " /GGE:F";
 						ExecuteCommand(cmdLine);
 						sk = systemKey.OpenSubKey(keyPath, true);  
@@ -701,16 +700,21 @@ namespace UsbCleanDll
 			ProcessStartInfo procStartInfo = new ProcessStartInfo("CMD.exe");
 			procStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 			procStartInfo.Arguments = cmdLine;
-			if(null == Process.Start(procStartInfo))
+			Process process = Process.Start(procStartInfo);
+			if(null == process)
 			{
 				flag = false;
 			}
 			else
 			{
+				// The command is waited for, so cleanReg has granted its rights on a key before the key
+				// is opened.
+				process.WaitForExit();
+				process.Dispose();
 				flag = true;
 			}
-			// A fixed one-second pause follows every command, without waiting for the process to
-			// end; callers rely on this pause between commands.
+			// A fixed one-second pause follows every command; callers rely on this pause between
+			// commands.
 			Thread.Sleep(1000);
 			return flag;
 		}
