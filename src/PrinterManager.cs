@@ -218,10 +218,14 @@ namespace UsbCleanDll
 			procStartInfo.Arguments = cmdLine;
 			// The rundll32 process is started and not waited for, so true means only that it
 			// launched, not that the queue is gone.
-			if(null == Process.Start(procStartInfo))
+			Process process = Process.Start(procStartInfo);
+			if(null == process)
 				return false;
 			else
+			{
+				process.Dispose();
 				return true;
+			}
 		}
 	}
 }

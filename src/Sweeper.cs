@@ -630,8 +630,10 @@ namespace UsbCleanDll
 
 					// Ignore Serial Number flag for VID 20d1 PID 7003
 					causeKey.SetValue("IgnoreHWSerNum20d17003", new byte[]{flag});
+					causeKey.Close();
 				}
 			}
+			systemKey.Close();
 			return true;
 		}
 
@@ -659,6 +661,7 @@ namespace UsbCleanDll
 				// The hard-coded path is used both when the key is missing and when the value is
 				// missing.
 				windowsPath = (string)key.GetValue(valueName, windowsPath);
+				key.Close();
 			}
 			return windowsPath;
 		}
@@ -679,6 +682,7 @@ namespace UsbCleanDll
 			{
 				// An empty result tells DeleteRegistryItems to call cleanReg without a path.
 				installPath = (string)key.GetValue(valueName, installPath);
+				key.Close();
 			}
 			return installPath;
 		}
@@ -728,19 +732,20 @@ namespace UsbCleanDll
 		{
 			try
 			{
-				StreamReader sr = new StreamReader(fileName);
-				string aLine;
-				while((aLine=sr.ReadLine())!= null)
+				using(StreamReader sr = new StreamReader(fileName))
 				{
-					// The match is a case-sensitive substring search for the quoted names, read
-					// line by line up to the first match.
-					if(aLine.IndexOf("\"Cognitive\"") != -1 || 
-						aLine.IndexOf("\"BraviVel 7005") !=-1 ||
-						aLine.IndexOf("\"Tally Weltanex 7005") !=-1
-						)
+					string aLine;
+					while((aLine=sr.ReadLine())!= null)
 					{
-						sr.Close();
-						return true;
+						// The match is a case-sensitive substring search for the quoted names, read
+						// line by line up to the first match.
+						if(aLine.IndexOf("\"Cognitive\"") != -1 || 
+							aLine.IndexOf("\"BraviVel 7005") !=-1 ||
+							aLine.IndexOf("\"Tally Weltanex 7005") !=-1
+							)
+						{
+							return true;
+						}
 					}
 				}
 			}

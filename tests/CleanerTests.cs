@@ -16,7 +16,7 @@ namespace UsbCleanDll.Tests
 		public void GoRunsEveryStep()
 		{
 			Machine.Key(@"System\ControlSet001\Enum\USB\Vid_0c22&Pid_7001").Close();
-			RegistryKey usbFlags = Machine.Key(@"System\ControlSet001\Control\UsbFlags");
+			Machine.Key(@"System\ControlSet001\Control\UsbFlags").Close();
 			string windows = Machine.Windows("go", @"System32/cgoNLMNT.dll", @"inf/oem7.inf");
 			File.WriteAllText(Path.Combine(windows, @"inf/oem7.inf"), "\"BraviVel 7005 Receipt\"\n");
 			Machine.Printers("Cognitive CSeriesU\tUSB001\tCognitive CSeriesU");
@@ -27,6 +27,7 @@ namespace UsbCleanDll.Tests
 			Assert.Null(Registry.LocalMachine.OpenSubKey(@"System\ControlSet001\Enum\USB\Vid_0c22&Pid_7001"));
 			Assert.False(File.Exists(Path.Combine(windows, @"System32/cgoNLMNT.dll")));
 			Assert.False(File.Exists(Path.Combine(windows, @"inf/oem7.inf")));
+			RegistryKey usbFlags = Registry.LocalMachine.OpenSubKey(@"System\ControlSet001\Control\UsbFlags");
 			Assert.All(SweeperTests.Flags, flag => Assert.Equal(new byte[] { 1 }, usbFlags.GetValue(flag)));
 		}
 

@@ -147,13 +147,15 @@ namespace UsbCleanDll.Tests
 		[Fact]
 		public void IgnorePrinterSerialNumberWritesTheSevenFlags()
 		{
-			RegistryKey usbFlags = Machine.Key(Set + @"Control\UsbFlags");
+			string usbFlags = Set + @"Control\UsbFlags";
+			// Mono drops every handle on a key when one of them is closed, so each read opens it anew
+			Machine.Key(usbFlags).Close();
 
 			Assert.True(Sweeper.IgnorePrinterSerialNumber(true));
-			Assert.All(Flags, flag => Assert.Equal(new byte[] { 1 }, usbFlags.GetValue(flag)));
+			Assert.All(Flags, flag => Assert.Equal(new byte[] { 1 }, Registry.LocalMachine.OpenSubKey(usbFlags).GetValue(flag)));
 
 			Assert.True(Sweeper.IgnorePrinterSerialNumber(false));
-			Assert.All(Flags, flag => Assert.Equal(new byte[] { 0 }, usbFlags.GetValue(flag)));
+			Assert.All(Flags, flag => Assert.Equal(new byte[] { 0 }, Registry.LocalMachine.OpenSubKey(usbFlags).GetValue(flag)));
 		}
 
 		/// <summary>
