@@ -148,14 +148,17 @@ namespace UsbCleanDll.Tests
 		public void IgnorePrinterSerialNumberWritesTheSevenFlags()
 		{
 			string usbFlags = Set + @"Control\UsbFlags";
-			// Mono drops every handle on a key when one of them is closed, so each read opens it anew
+			// Mono drops every handle on a key when one of them is closed, so the key is opened
+			// anew after each call
 			Machine.Key(usbFlags).Close();
 
 			Assert.True(Sweeper.IgnorePrinterSerialNumber(true));
-			Assert.All(Flags, flag => Assert.Equal(new byte[] { 1 }, Registry.LocalMachine.OpenSubKey(usbFlags).GetValue(flag)));
+			RegistryKey key = Registry.LocalMachine.OpenSubKey(usbFlags);
+			Assert.All(Flags, flag => Assert.Equal(new byte[] { 1 }, key.GetValue(flag)));
 
 			Assert.True(Sweeper.IgnorePrinterSerialNumber(false));
-			Assert.All(Flags, flag => Assert.Equal(new byte[] { 0 }, Registry.LocalMachine.OpenSubKey(usbFlags).GetValue(flag)));
+			key = Registry.LocalMachine.OpenSubKey(usbFlags);
+			Assert.All(Flags, flag => Assert.Equal(new byte[] { 0 }, key.GetValue(flag)));
 		}
 
 		/// <summary>
