@@ -109,6 +109,8 @@ namespace UsbCleanDll
 			string[] keyNames;
 			RegistryKey key;		// reg info
 			string[] valueNames;
+			string[] driverNames;
+			string[] profileNames;
 			RegistryKey printersKey;
 			string printersPath;
 			// Every ControlSetNNN and CurrentControlSet key is handled, so entries are removed
@@ -229,23 +231,22 @@ namespace UsbCleanDll
 							}
 							if(key != null)
 							{
-								// Despite the variable name, these are subkeys: each version key
-								// under Drivers holds one subkey per driver.
-								valueNames = key.GetSubKeyNames();
-								foreach(string valueName in valueNames)
+								// Each version key under Drivers holds one subkey per driver.
+								driverNames = key.GetSubKeyNames();
+								foreach(string driverName in driverNames)
 								{
-									if(valueName.StartsWith("Cognitive") || 
-										valueName.StartsWith("CSeries") ||
-										valueName.StartsWith("BraviVel 7005") ||
-										valueName.StartsWith("BraviVel 7006") ||
-										valueName.StartsWith("BraviVel 7008") ||
-										valueName.StartsWith("Tally Weltanex 7005") ||
-										valueName.StartsWith("Tally Weltanex 7006") ||
-										valueName.StartsWith("Tally Weltanex 7008")   )
+									if(driverName.StartsWith("Cognitive") || 
+										driverName.StartsWith("CSeries") ||
+										driverName.StartsWith("BraviVel 7005") ||
+										driverName.StartsWith("BraviVel 7006") ||
+										driverName.StartsWith("BraviVel 7008") ||
+										driverName.StartsWith("Tally Weltanex 7005") ||
+										driverName.StartsWith("Tally Weltanex 7006") ||
+										driverName.StartsWith("Tally Weltanex 7008")   )
 									{
 										try
 										{
-											key.DeleteSubKeyTree(valueName);
+											key.DeleteSubKeyTree(driverName);
 										}
 										catch(Exception)
 										{}
@@ -302,13 +303,13 @@ namespace UsbCleanDll
 					}
 					if(sk!=null)
 					{
-						valueNames = sk.GetSubKeyNames();
-						foreach(string valueName in valueNames)
+						keyNames = sk.GetSubKeyNames();
+						foreach(string keyName in keyNames)
 						{
 							//read the print name
 							try
 							{
-								key = sk.OpenSubKey(valueName, false);
+								key = sk.OpenSubKey(keyName, false);
 							}
 							catch(Exception)
 							{
@@ -334,7 +335,7 @@ namespace UsbCleanDll
 								{
 									try
 									{
-										sk.DeleteSubKeyTree(valueName);
+										sk.DeleteSubKeyTree(keyName);
 									}
 									catch(Exception)
 									{}
@@ -357,12 +358,12 @@ namespace UsbCleanDll
 					}
 					if(sk!=null)
 					{
-						valueNames = sk.GetSubKeyNames();
-						foreach(string valueName in valueNames)
+						profileNames = sk.GetSubKeyNames();
+						foreach(string profileName in profileNames)
 						{
 							// Each hardware profile keeps its own copy of the Printers key under a
 							// nested CurrentControlSet path.
-							printersPath = valueName + @"\System\CurrentControlSet\Control\Print\Printers";
+							printersPath = profileName + @"\System\CurrentControlSet\Control\Print\Printers";
 							try
 							{
 								printersKey = sk.OpenSubKey(printersPath, true);     
