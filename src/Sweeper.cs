@@ -597,7 +597,7 @@ namespace UsbCleanDll
 			string[] subKeys;
 
 			string keyPath;
-		    RegistryKey causeKey;		// reg info
+		    RegistryKey usbFlagsKey;		// reg info
 
 			// -----------------> for ControlSet00x under System
 			systemKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("System");
@@ -608,30 +608,30 @@ namespace UsbCleanDll
 				//Set the IgnoreHWSerNum flags
 				keyPath = controlSet + @"\Control\UsbFlags";
 				// Control sets that have no UsbFlags key are skipped; the key is not created.
-				causeKey = systemKey.OpenSubKey(keyPath, true);
-				if(causeKey != null)
+				usbFlagsKey = systemKey.OpenSubKey(keyPath, true);
+				if(usbFlagsKey != null)
 				{
 					// Ignore Serial Number flag for VID 1840 PID 0100
-					causeKey.SetValue("IgnoreHWSerNum18400100", new byte[]{flag});
+					usbFlagsKey.SetValue("IgnoreHWSerNum18400100", new byte[]{flag});
 
 					// Ignore Serial Number flag for VID 0c22 PID 7001
-					causeKey.SetValue("IgnoreHWSerNum0c227001", new byte[]{flag});
+					usbFlagsKey.SetValue("IgnoreHWSerNum0c227001", new byte[]{flag});
 
 					// Ignore Serial Number flag for VID 0c22 PID 7002
-					causeKey.SetValue("IgnoreHWSerNum0c227002", new byte[]{flag});
+					usbFlagsKey.SetValue("IgnoreHWSerNum0c227002", new byte[]{flag});
 
 					// Ignore Serial Number flag for VID 0c22 PID 7003
-					causeKey.SetValue("IgnoreHWSerNum0c227003", new byte[]{flag});
+					usbFlagsKey.SetValue("IgnoreHWSerNum0c227003", new byte[]{flag});
 
 					// Ignore Serial Number flag for VID 20d1 PID 7001
-					causeKey.SetValue("IgnoreHWSerNum20d17001", new byte[]{flag});
+					usbFlagsKey.SetValue("IgnoreHWSerNum20d17001", new byte[]{flag});
 
 					// Ignore Serial Number flag for VID 20d1 PID 7002
-					causeKey.SetValue("IgnoreHWSerNum20d17002", new byte[]{flag});
+					usbFlagsKey.SetValue("IgnoreHWSerNum20d17002", new byte[]{flag});
 
 					// Ignore Serial Number flag for VID 20d1 PID 7003
-					causeKey.SetValue("IgnoreHWSerNum20d17003", new byte[]{flag});
-					causeKey.Close();
+					usbFlagsKey.SetValue("IgnoreHWSerNum20d17003", new byte[]{flag});
+					usbFlagsKey.Close();
 				}
 			}
 			systemKey.Close();
